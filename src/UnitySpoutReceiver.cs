@@ -50,15 +50,15 @@ public class UnitySpoutReceiver : MonoBehaviour
     }
 
     /// <summary>
-    /// Returns the first line containing the key with its "{key}:" prefix removed, or the string
-    /// "null" when none matches, which callers compare against.
+    /// Returns the first line containing the whole "{key}", as WriteSource writes it, with its
+    /// "{key}:" prefix removed, or the string "null" when none matches, which callers compare against.
     /// </summary>
     public static string GetSource(string key)
     {
         var o = File.ReadAllLines(ConfigFile);
         for (int t = 0; t < o.Length; t++)
         {
-            if (o[t].Contains(key))
+            if (o[t].Contains("{" + key + "}"))
             {
                 return o[t].Replace("{" + key + "}:", "");
             }

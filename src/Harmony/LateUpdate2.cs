@@ -88,7 +88,7 @@ namespace Harmony
                 var group = __instance.PlayerUI.xui.FindWindowGroupByName(XUiC_InteractionPrompt.ID);
                 var cmp = group?.GetChildByType<XUiC_InteractionPrompt>();
                 if (cmp != null && cmp.ViewComponent != null && cmp.ViewComponent.UiTransform)
-                    cmp.ViewComponent.UiTransform.gameObject.SetActive(false);
+                    cmp.ViewComponent.UiTransform.gameObject.SetActive(true);
 
                 wasonScreenIconsHidden = false;
             }

@@ -62,9 +62,9 @@ namespace Harmony
             var path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             // The copy runs only when the destination file is missing, so an existing copy is
             // never overwritten.
-            if (System.IO.File.Exists(path + "/Plugins/KlakSpout.dll") && !System.IO.File.Exists(path + "../../../7DaysToDie_Data/Plugins/KlakSpout.dll"))
+            if (System.IO.File.Exists(path + "/Plugins/KlakSpout.dll") && !System.IO.File.Exists(path + "/../../7DaysToDie_Data/Plugins/KlakSpout.dll"))
             {
-                System.IO.File.Copy(path + "/Plugins/KlakSpout.dll", path + "../../../7DaysToDie_Data/Plugins/KlakSpout.dll");
+                System.IO.File.Copy(path + "/Plugins/KlakSpout.dll", path + "/../../7DaysToDie_Data/Plugins/KlakSpout.dll");
             }
 
         }
