@@ -78,7 +78,7 @@ namespace Harmony
 
             // Set whenever the blocker is open over a screen, so the icons window comes back on
             // the first frame that no longer meets that condition.
-            if (wasonScreenIconsHidden)
+            if (wasonScreenIconsHidden && !(valid_object_screen_hit && (block_name.Contains("Spout") || block_name.Contains("Libretro")) && __instance.windowManager.IsWindowOpen("ControlsBlocker")))
             {
                 if (__instance.PlayerUI.xui.OnScreenIconsWindow != null)
                 {
