@@ -63,7 +63,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Component
     {
-        public void StartCoroutine(IEnumerator routine) => Engine.Resume(routine);
+        public void StartCoroutine(IEnumerator routine) => Engine.Resume(routine, this);
     }
 
     public class Transform : Component, IEnumerable
@@ -209,7 +209,7 @@ namespace UnityEngine
     public static class Engine
     {
         internal static readonly List<MonoBehaviour> behaviours = new();
-        static readonly List<(IEnumerator routine, float at, int frame)> routines = new();
+        static readonly List<(IEnumerator routine, MonoBehaviour owner, float at, int frame)> routines = new();
 
         /// <summary>Runs one frame of dt seconds.</summary>
         public static void Frame(float dt)
@@ -217,18 +217,19 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.time += dt;
             Call("Update");
+            routines.RemoveAll(r => !r.owner);
             var due = routines.Where(r => r.at <= Time.time && r.frame < Time.frameCount).ToList();
             routines.RemoveAll(due.Contains);
-            due.ForEach(r => Resume(r.routine));
+            due.ForEach(r => Resume(r.routine, r.owner));
             Call("LateUpdate");
             Input.keysDown.Clear();
             Time.frameCount++;
         }
 
-        internal static void Resume(IEnumerator routine)
+        internal static void Resume(IEnumerator routine, MonoBehaviour owner)
         {
             if (routine.MoveNext())
-                routines.Add((routine, Time.time + (routine.Current is WaitForSeconds w ? w.seconds : 0), Time.frameCount));
+                routines.Add((routine, owner, Time.time + (routine.Current is WaitForSeconds w ? w.seconds : 0), Time.frameCount));
         }
 
         static void Call(string method)
