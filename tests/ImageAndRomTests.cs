@@ -9,6 +9,7 @@ public class ImageAndRomTests : GameTest
 {
     static readonly Vector3i LibretroPos = new(2, 60, 3);
     readonly string modPath = Path.Combine(Directory.CreateTempSubdirectory("mod").FullName, "Mod.dll");
+    string Roms => Path.GetDirectoryName(modPath) + "/Roms/nes";
     Transform Child(string name) => game.Libretro.blockTransform.FindInChilds(name);
     Texture Shown => Child("EmulatorScreen_Spout").GetComponent<Renderer>().materials[1].mainTexture;
 
@@ -67,8 +68,8 @@ public class ImageAndRomTests : GameTest
         List<string> list = null;
         Assert.Equal("pacman", ModUtilsGeneric.GetRomName(ref list, "nes", modPath, "pacman.nes"));
         Assert.Null(list);
-        Directory.CreateDirectory(Path.GetDirectoryName(modPath) + "/Roms/nes");
-        File.WriteAllLines(Path.GetDirectoryName(modPath) + "/Roms/nes/gamelist.xml", new[] { "<path>./pacman.nes</path>", "<name>Pac-Man</name>", "<path>./tetris.nes</path>", "</game>" });
+        Directory.CreateDirectory(Roms);
+        File.WriteAllLines(Roms + "/gamelist.xml", new[] { "<path>./pacman.nes</path>", "<name>Pac-Man</name>", "<path>./tetris.nes</path>", "</game>" });
         Assert.Equal("Pac-Man", ModUtilsGeneric.GetRomName(ref list, "nes", modPath, "pacman.nes"));
         Assert.Equal("tetris", ModUtilsGeneric.GetRomName(ref list, "nes", modPath, "tetris.nes"));
         Assert.Equal("zelda", ModUtilsGeneric.GetRomName(ref list, "nes", modPath, "zelda.nes"));
@@ -95,8 +96,8 @@ public class ImageAndRomTests : GameTest
     [InlineData(300, 400, 0.375f, 0.5f)]
     public void CartArtIsScaledInsideItsBox(int width, int height, float x, float y)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(modPath) + "/Roms/nes/IMGS");
-        File.WriteAllBytes(Path.GetDirectoryName(modPath) + "/Roms/nes/IMGS/pacman.jpg", Red(width, height).EncodeToJPG(15));
+        Directory.CreateDirectory(Roms + "/IMGS");
+        File.WriteAllBytes(Roms + "/IMGS/pacman.jpg", Red(width, height).EncodeToJPG(15));
         var cart = Cart(out var text);
         ModUtilsGeneric.SetCart(game.Player, modPath, text, "nes", "pacman.nes");
         Frame();
@@ -113,8 +114,8 @@ public class ImageAndRomTests : GameTest
         var cart = Cart(out var text);
         ModUtilsGeneric.SetCart(game.Player, modPath, text, "nes", "pacman.nes");
         Assert.False(On(cart));
-        Directory.CreateDirectory(Path.GetDirectoryName(modPath) + "/Roms/nes/IMGS");
-        File.WriteAllText(Path.GetDirectoryName(modPath) + "/Roms/nes/IMGS/broken.png", "not an image");
+        Directory.CreateDirectory(Roms + "/IMGS");
+        File.WriteAllText(Roms + "/IMGS/broken.png", "not an image");
         cart.gameObject.SetActive(true);
         ModUtilsGeneric.SetCart(game.Player, modPath, text, "nes", "broken.nes");
         Frame();
