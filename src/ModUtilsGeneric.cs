@@ -24,15 +24,15 @@ public class ModUtilsGeneric : MonoBehaviour
     public static IEnumerator LoadTextures(Transform cart, string file)
     {
 
-        UnityWebRequest www = UnityWebRequestTexture.GetTexture("file://" + file);
+        using UnityWebRequest www = UnityWebRequestTexture.GetTexture("file://" + file);
         yield return www.SendWebRequest();
         try
         {
             var wwwTex = DownloadHandlerTexture.GetContent(www);
 
 
-            // Pixels are copied into a new Texture2D. Any failure here, such as a missing or
-            // undecodable file, lands in the catch and hides the cart.
+            // Pixels are copied into a new Texture2D and the downloaded one is destroyed. Any failure
+            // here, such as a missing or undecodable file, lands in the catch and hides the cart.
             Texture2D newTex = new(wwwTex.width, wwwTex.height);
             var pixels = wwwTex.GetPixels(0);
             newTex.SetPixels(pixels);
@@ -75,6 +75,7 @@ public class ModUtilsGeneric : MonoBehaviour
             {
                 cart.gameObject.SetActive(false);
             }
+            Destroy(wwwTex);
         }
         catch (Exception)
         {

@@ -30,15 +30,15 @@ public class UnitySpoutReceiver : MonoBehaviour
     public int index = 0; //so i dont have to recreate it for every block
     public static string ConfigFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "/Config/Sources.txt";
     /// <summary>
-    /// Rewrites the first line containing "{key}", or appends a new one, so each key keeps a single
-    /// entry; the file must already exist because it is read first.
+    /// Rewrites the first line starting with "{key}:", or appends a new one, so each key keeps a
+    /// single entry; the file must already exist because it is read first.
     /// </summary>
     public static void WriteSource(string key, string value)
     {
         List<string> o = File.ReadAllLines(ConfigFile).ToList();
         for (int t = 0; t < o.Count; t++)
         {
-            if (o[t].Contains("{" + key + "}"))
+            if (o[t].StartsWith("{" + key + "}:"))
             {
                 o[t] = "{" + key + "}:" + value;
                 File.WriteAllLines(ConfigFile, o);
@@ -50,7 +50,7 @@ public class UnitySpoutReceiver : MonoBehaviour
     }
 
     /// <summary>
-    /// Returns the first line containing the whole "{key}", as WriteSource writes it, with its
+    /// Returns the first line starting with "{key}:", as WriteSource writes it, with its
     /// "{key}:" prefix removed, or the string "null" when none matches, which callers compare against.
     /// </summary>
     public static string GetSource(string key)
@@ -58,7 +58,7 @@ public class UnitySpoutReceiver : MonoBehaviour
         var o = File.ReadAllLines(ConfigFile);
         for (int t = 0; t < o.Length; t++)
         {
-            if (o[t].Contains("{" + key + "}"))
+            if (o[t].StartsWith("{" + key + "}:"))
             {
                 return o[t].Replace("{" + key + "}:", "");
             }

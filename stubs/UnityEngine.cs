@@ -244,7 +244,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public string url;
         internal byte[] data;
@@ -255,6 +255,8 @@ namespace UnityEngine.Networking
             catch (IOException) { }
             return null;
         }
+
+        public void Dispose() => data = null;
     }
 
     public static class UnityWebRequestTexture

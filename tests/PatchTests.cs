@@ -72,6 +72,8 @@ public class PatchTests : GameTest
         Press(game.Player.playerInput.PermanentActions.ToggleFlashlight);
         Frame();
         Assert.Equal("SenderA", Source);
+        SpoutManager.senders.Clear();
+        Press(game.Player.playerInput.ToggleFlashlight);
         Assert.Equal(new[] { "{0, 60, 3}:SenderA" }, File.ReadAllLines(UnitySpoutReceiver.ConfigFile));
     }
 
@@ -156,12 +158,13 @@ public class PatchTests : GameTest
     [Fact]
     public void SourceStoreKeepsOneLineAWholeKey()
     {
+        UnitySpoutReceiver.WriteSource("2, 60, 3", "{1, 60, 3}");
         UnitySpoutReceiver.WriteSource("-1, 60, 3", "SenderA");
         Assert.Equal("null", UnitySpoutReceiver.GetSource("1, 60, 3"));
         UnitySpoutReceiver.WriteSource("1, 60, 3", "SenderB");
         UnitySpoutReceiver.WriteSource("1, 60, 3", "SenderC");
         Assert.Equal("SenderA", UnitySpoutReceiver.GetSource("-1, 60, 3"));
         Assert.Equal("SenderC", UnitySpoutReceiver.GetSource("1, 60, 3"));
-        Assert.Equal(2, File.ReadAllLines(UnitySpoutReceiver.ConfigFile).Length);
+        Assert.Equal(3, File.ReadAllLines(UnitySpoutReceiver.ConfigFile).Length);
     }
 }

@@ -39,7 +39,7 @@ namespace Harmony
                     if ((__instance.world.GetTileEntity(hit.hit.blockPos)) is TileEntityPoweredBlock te)
                     {
                         bool GoLeft = __instance.playerInput.ToggleFlashlight.WasPressed || __instance.playerInput.PermanentActions.ToggleFlashlight.WasPressed;
-                        if (GoLeft)
+                        if (GoLeft && SpoutManager.GetSourceNames().Length > 0)
                         {
                             var sreceiv = hit.hitCollider.transform.gameObject.GetComponent<UnitySpoutReceiver>();
                             sreceiv.index = sreceiv.index + 1;
