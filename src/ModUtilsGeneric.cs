@@ -31,8 +31,9 @@ public class ModUtilsGeneric : MonoBehaviour
             var wwwTex = DownloadHandlerTexture.GetContent(www);
 
 
-            // Pixels are copied into a new Texture2D and the downloaded one is destroyed. Any failure
-            // here, such as a missing or undecodable file, lands in the catch and hides the cart.
+            // Pixels are copied into a new Texture2D and the downloaded one is destroyed. Any
+            // failure here, such as a missing or undecodable file, lands in the catch and hides the
+            // cart.
             Texture2D newTex = new(wwwTex.width, wwwTex.height);
             var pixels = wwwTex.GetPixels(0);
             newTex.SetPixels(pixels);

@@ -50,8 +50,8 @@ public class UnitySpoutReceiver : MonoBehaviour
     }
 
     /// <summary>
-    /// Returns the first line starting with "{key}:", as WriteSource writes it, with its
-    /// "{key}:" prefix removed, or the string "null" when none matches, which callers compare against.
+    /// Returns the first line starting with "{key}:", as WriteSource writes it, with that prefix
+    /// removed, or the string "null" when none matches, which callers compare against.
     /// </summary>
     public static string GetSource(string key)
     {
