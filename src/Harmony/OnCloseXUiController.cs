@@ -1,7 +1,7 @@
 /*
  * When a controller in the ControlsBlocker group closes, shows the cursor again and destroys the
- * player's RemapperCanvas child if there is one, which clears the state Update3 checks to keep the
- * cursor visible.
+ * player's RemapperCanvas child if there is one, which clears the state UpdateXUiController checks
+ * to keep the cursor visible.
  */
 using HarmonyLib;
 using UnityEngine;
