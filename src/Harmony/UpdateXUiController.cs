@@ -17,9 +17,9 @@ namespace Harmony
             {
                 if (__instance.WindowGroup.Id == "ControlsBlocker")
                 {
-                    // The bool cast uses Unity's object existence check, so a missing canvas
+                    // The negation uses Unity's object existence check, so a missing canvas
                     // counts as false.
-                    __instance.xui.playerUI.CursorController.SetCursorHidden(!(bool)__instance.xui.playerUI.entityPlayer.transform.Find("RemapperCanvas"));
+                    __instance.xui.playerUI.CursorController.SetCursorHidden(!__instance.xui.playerUI.entityPlayer.transform.Find("RemapperCanvas"));
                 }
             }
 
