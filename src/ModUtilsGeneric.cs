@@ -89,11 +89,11 @@ public class ModUtilsGeneric : MonoBehaviour
     /// calls reuse it. Without the file it returns the ROM's file name without extension and
     /// GameList stays null.
     /// </summary>
-    public static string GetRomName(ref List<string> GameList, string prefix, string assembyPath, string rom)
+    public static string GetRomName(ref List<string> GameList, string prefix, string assemblyPath, string rom)
     {
         if (GameList == null)
         {
-            var listPath = System.IO.Path.GetDirectoryName(assembyPath) + "/Roms/" + prefix + "/gamelist.xml";
+            var listPath = System.IO.Path.GetDirectoryName(assemblyPath) + "/Roms/" + prefix + "/gamelist.xml";
             if (File.Exists(listPath))
             {
                 GameList = File.ReadLines(listPath).ToList();
@@ -136,19 +136,19 @@ public class ModUtilsGeneric : MonoBehaviour
     /// itself is loaded as the image. Other ROMs use IMGS/&lt;rom without extension&gt;, preferring
     /// .png to .jpg, and the cart is hidden when neither exists.
     /// </summary>
-    public static void SetCart(EntityAlive playerLocal, string assembyPath, TMP_Text text, string prefix, string rom)
+    public static void SetCart(EntityAlive playerLocal, string assemblyPath, TMP_Text text, string prefix, string rom)
     {
-        if (assembyPath.Contains("PlayablePico8"))
+        if (assemblyPath.Contains("PlayablePico8"))
         { //pico expects top and bottom textures
             Transform cart = text.transform.parent.Find("Cart");
-            playerLocal.StartCoroutine(ModUtilsGeneric.LoadTextures(cart, Path.GetDirectoryName(assembyPath) + "/Roms/" + prefix + "/" + rom));
+            playerLocal.StartCoroutine(ModUtilsGeneric.LoadTextures(cart, Path.GetDirectoryName(assemblyPath) + "/Roms/" + prefix + "/" + rom));
         }
         else
         {
             Transform cart = text.transform.parent.Find("Cart");
             if (cart != null)
             {
-                var imageFile = Path.GetDirectoryName(assembyPath) + "/Roms/" + prefix + "/" + "IMGS" + "/" + Path.GetFileNameWithoutExtension(rom);
+                var imageFile = Path.GetDirectoryName(assemblyPath) + "/Roms/" + prefix + "/" + "IMGS" + "/" + Path.GetFileNameWithoutExtension(rom);
                 var png = File.Exists(imageFile + ".png");
                 var jpg = !png && File.Exists(imageFile + ".jpg");
                 if (png || jpg)
