@@ -35,18 +35,18 @@ public class UnitySpoutReceiver : MonoBehaviour
     /// </summary>
     public static void WriteSource(string key, string value)
     {
-        List<string> o = File.ReadAllLines(ConfigFile).ToList();
-        for (int t = 0; t < o.Count; t++)
+        List<string> lines = File.ReadAllLines(ConfigFile).ToList();
+        for (int t = 0; t < lines.Count; t++)
         {
-            if (o[t].StartsWith("{" + key + "}:"))
+            if (lines[t].StartsWith("{" + key + "}:"))
             {
-                o[t] = "{" + key + "}:" + value;
-                File.WriteAllLines(ConfigFile, o);
+                lines[t] = "{" + key + "}:" + value;
+                File.WriteAllLines(ConfigFile, lines);
                 return;
             }
         }
-        o.Add("{" + key + "}:" + value);
-        File.WriteAllLines(ConfigFile, o);
+        lines.Add("{" + key + "}:" + value);
+        File.WriteAllLines(ConfigFile, lines);
     }
 
     /// <summary>
@@ -55,12 +55,12 @@ public class UnitySpoutReceiver : MonoBehaviour
     /// </summary>
     public static string GetSource(string key)
     {
-        var o = File.ReadAllLines(ConfigFile);
-        for (int t = 0; t < o.Length; t++)
+        var lines = File.ReadAllLines(ConfigFile);
+        for (int t = 0; t < lines.Length; t++)
         {
-            if (o[t].StartsWith("{" + key + "}:"))
+            if (lines[t].StartsWith("{" + key + "}:"))
             {
-                return o[t].Replace("{" + key + "}:", "");
+                return lines[t].Replace("{" + key + "}:", "");
             }
         }
         return "null";
